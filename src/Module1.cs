@@ -5,6 +5,9 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Runtime.InteropServices;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Text;
 
 using Win7BootUpdater.BCD;
@@ -19,6 +22,10 @@ namespace Win7BootUpdater
 
 		private const int RT_RCDATA = 10;
 		private const int RT_MESSAGETABLE = 11;
+
+		// The steps that one update advances Progress by.
+		private const int BresSteps = 4;
+		private const int WinloadSteps = 3;
 
 		// Index is the format number that Animation passes.
 		private static readonly string[] extensions = {".png", ".bmp", ".gif", ".tif"};
@@ -37,6 +44,11 @@ namespace Win7BootUpdater
 			{6, "The folder holds neither 105 frames of 200x200 nor activity.bmp"},
 			{7, "The file has no message table resource 1"},
 			{8, "The message table lacks the boot message or the copyright line"},
+			{9, "Could not build activity.bmp from the animation"},
+			{10, "wimlib-imagex could not unpack the WIM image"},
+			{11, "Could not give activity.bmp the security of the original"},
+			{12, "wimlib-imagex could not put activity.bmp into the WIM image"},
+			{13, "Could not write the resource back into the file"},
 			{0x51, "bcdedit could not enable test-signing for the entry"},
 			{82, "Test-signing needs Windows Vista or newer"},
 			{83, "bcdedit listed no boot loader entries"},
@@ -174,12 +186,78 @@ namespace Win7BootUpdater
 
 		public static int CountSteps(bool anim, bool text, bool testsign)
 		{
-			throw new NotImplementedException();
+			return (anim ? BresSteps : 0) + (text ? WinloadSteps : 0) + (testsign ? 1 : 0);
 		}
 
 		public static int StartUpdateBres(string bres, string anim, bool progress)
 		{
-			throw new NotImplementedException();
+			byte[] pe = null;
+			byte[] wim = null;
+			int error, format;
+			string temp, wimFile, image, output;
+
+			error = ReadWim(bres, out pe, out wim);
+			if(error != 0)
+			{
+				return error;
+			}
+			error = CheckAnimPath(anim, out format);
+			if(error > 0)
+			{
+				return error;
+			}
+			if(!Animation.Compile(anim, format) || !Animation.CorrectHeader(anim))
+			{
+				return 9;
+			}
+			Step(progress);
+
+			temp = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+			wimFile = Path.Combine(temp, "bootres.wim");
+			image = Path.Combine(temp, "image");
+			try
+			{
+				Directory.CreateDirectory(temp);
+				File.WriteAllBytes(wimFile, wim);
+				if(Run("wimlib-imagex", "apply \"" + wimFile + "\" 1 \"" + image + "\"", null, out output) != 0)
+				{
+					return 10;
+				}
+				Step(progress);
+
+				// The new activity.bmp takes the security of the one it replaces.
+				if(!Animation.EnableCurrentUserAccess(image) || !Animation.CopyTimesSecurity(image, anim))
+				{
+					return 11;
+				}
+				if(Run("wimlib-imagex", "update \"" + wimFile + "\" 1 --rebuild",
+					"add \"" + Path.Combine(anim, "activity.bmp") + "\" /activity.bmp\n", out output) != 0)
+				{
+					return 12;
+				}
+				Step(progress);
+
+				if(!WriteResource(bres, pe, RT_RCDATA, File.ReadAllBytes(wimFile)))
+				{
+					return 13;
+				}
+				Step(progress);
+			}
+			catch(IOException)
+			{
+				return 10;
+			}
+			finally
+			{
+				try
+				{
+					Directory.Delete(temp, true);
+				}
+				catch(Exception)
+				{
+				}
+			}
+			return 0;
 		}
 
 		public static int StartUpdateWinload(string winload, string message, string copyright, bool progress)
@@ -189,32 +267,84 @@ namespace Win7BootUpdater
 
 		public static void SetBitmapNumber(int number, byte[] data, int offset)
 		{
-			throw new NotImplementedException();
+			int i;
+
+			for(i = 0; i < 4; ++i)
+			{
+				data[offset + i] = (byte) (number >> 8*i);
+			}
 		}
 
 		public static unsafe char* toLPWSTR(string s)
 		{
-			throw new NotImplementedException();
+			return (char*) Marshal.StringToHGlobalUni(s);
 		}
 
 		public static unsafe void delete(char* s)
 		{
-			throw new NotImplementedException();
+			Marshal.FreeHGlobal((IntPtr) s);
 		}
 
 		public static unsafe bool EnableCurrentUserAccess(char* path)
 		{
-			throw new NotImplementedException();
+			string file = new string(path);
+			FileSecurity security = null;
+
+			try
+			{
+				security = File.GetAccessControl(file);
+				security.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User,
+					FileSystemRights.FullControl, AccessControlType.Allow));
+				File.SetAccessControl(file, security);
+			}
+			catch(PlatformNotSupportedException)
+			{
+				// No file ACLs here, so there is nothing to grant.
+			}
+			catch(Exception)
+			{
+				return false;
+			}
+			return true;
 		}
 
+		// The handle is the open file, kept until CopySecurity reads its security from it.
 		public static unsafe void* OpenFileHandle(char* path)
 		{
-			throw new NotImplementedException();
+			try
+			{
+				return (void*) GCHandle.ToIntPtr(GCHandle.Alloc(
+					new FileStream(new string(path), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)));
+			}
+			catch(Exception)
+			{
+				return null;
+			}
 		}
 
 		public static unsafe bool CopySecurity(char* dest, void* src)
 		{
-			throw new NotImplementedException();
+			GCHandle handle = GCHandle.FromIntPtr((IntPtr) src);
+			FileStream file = (FileStream) handle.Target;
+
+			try
+			{
+				File.SetAccessControl(new string(dest), file.GetAccessControl());
+			}
+			catch(PlatformNotSupportedException)
+			{
+				// No file ACLs here, so there is nothing to copy.
+			}
+			catch(Exception)
+			{
+				return false;
+			}
+			finally
+			{
+				file.Close();
+				handle.Free();
+			}
+			return true;
 		}
 
 		// Runs a command with its output caught; its exit code, or -1 when it cannot be started.
@@ -374,7 +504,8 @@ namespace Win7BootUpdater
 			return h + 24 + BitConverter.ToUInt16(pe, h + 20);
 		}
 
-		private static int RvaToOffset(byte[] pe, int rva)
+		// The header of the section that holds the RVA, or -1.
+		private static int SectionOf(byte[] pe, int rva)
 		{
 			int h, s, i, va;
 
@@ -385,24 +516,35 @@ namespace Win7BootUpdater
 				va = BitConverter.ToInt32(pe, s + 12);
 				if(rva >= va && rva < va + Math.Max(BitConverter.ToInt32(pe, s + 8), BitConverter.ToInt32(pe, s + 16)))
 				{
-					return rva - va + BitConverter.ToInt32(pe, s + 20);
+					return s;
 				}
 			}
 			return -1;
+		}
+
+		private static int RvaToOffset(byte[] pe, int rva)
+		{
+			int s = SectionOf(pe, rva);
+
+			return s < 0 ? -1 : rva - BitConverter.ToInt32(pe, s + 12) + BitConverter.ToInt32(pe, s + 20);
+		}
+
+		// The resource data directory is the third; PE32+ has a longer optional header before them.
+		private static int ResourceDirectory(byte[] pe, int h)
+		{
+			return h + 24 + (BitConverter.ToUInt16(pe, h + 24) == 0x20b ? 112 : 96) + 2*8;
 		}
 
 		// The file offset of the data entry of resource 1 of the type, in its first language, or -1.
 		private static int FindResource(byte[] pe, int type)
 		{
 			int h, root, dir, level, i, n, entry;
-			// The resource data directory is the third; PE32+ has a longer optional header before them.
 			int[] ids = {type, 1, -1};
 
 			try
 			{
 				h = PEHeader(pe);
-				root = h + 24 + (BitConverter.ToUInt16(pe, h + 24) == 0x20b ? 112 : 96) + 2*8;
-				root = RvaToOffset(pe, BitConverter.ToInt32(pe, root));
+				root = RvaToOffset(pe, BitConverter.ToInt32(pe, ResourceDirectory(pe, h)));
 				dir = root;
 				for(level = 0; level < ids.Length; ++level)
 				{
@@ -456,6 +598,90 @@ namespace Win7BootUpdater
 				return null;
 			}
 			return data;
+		}
+		private static void Step(bool progress)
+		{
+			if(progress)
+			{
+				Progress.Increment();
+			}
+		}
+
+		private static int Align(int n, int alignment)
+		{
+			return (n + alignment - 1) / alignment * alignment;
+		}
+
+		// The data goes to the end of the last section where that holds the resources and ends the file;
+		// else into a new section at the end. Data that already ends that section is overwritten in place.
+		private static bool WriteResource(string path, byte[] pe, int type, byte[] data)
+		{
+			int h, opt, n, last, entry, rva, va, offset, raw, fileAlign, sectAlign, i;
+			byte[] output = null;
+			uint sum;
+
+			h = PEHeader(pe);
+			opt = h + 24;
+			fileAlign = BitConverter.ToInt32(pe, opt + 36);
+			sectAlign = BitConverter.ToInt32(pe, opt + 32);
+			n = BitConverter.ToUInt16(pe, h + 6);
+			last = FirstSection(pe, h) + (n - 1)*40;
+			entry = FindResource(pe, type);
+			rva = BitConverter.ToInt32(pe, entry);
+			if(SectionOf(pe, rva) != last && SectionOf(pe, BitConverter.ToInt32(pe, ResourceDirectory(pe, h))) != last ||
+				BitConverter.ToInt32(pe, last + 20) + BitConverter.ToInt32(pe, last + 16) != pe.Length)
+			{
+				// The new section header must fit in the headers before the first section's data.
+				if(last + 80 > BitConverter.ToInt32(pe, opt + 60))
+				{
+					return false;
+				}
+				SetBitmapNumber(Align(BitConverter.ToInt32(pe, last + 12) +
+					Math.Max(BitConverter.ToInt32(pe, last + 8), BitConverter.ToInt32(pe, last + 16)), sectAlign), pe, last + 52);
+				SetBitmapNumber(Align(pe.Length, fileAlign), pe, last + 60);
+				last += 40;
+				Encoding.ASCII.GetBytes(".rsrc2\0\0", 0, 8, pe, last);
+				// Initialized data, readable
+				SetBitmapNumber(0x40000040, pe, last + 36);
+				pe[h + 6] = (byte) (n + 1);
+				pe[h + 7] = (byte) ((n + 1) >> 8);
+			}
+			va = BitConverter.ToInt32(pe, last + 12);
+			raw = BitConverter.ToInt32(pe, last + 20);
+			offset = rva - va;
+			if(offset < 0 || rva + BitConverter.ToInt32(pe, entry + 4) != va + BitConverter.ToInt32(pe, last + 8))
+			{
+				offset = Align(BitConverter.ToInt32(pe, last + 8), 8);
+			}
+			SetBitmapNumber(va + offset, pe, entry);
+			SetBitmapNumber(data.Length, pe, entry + 4);
+			SetBitmapNumber(offset + data.Length, pe, last + 8);
+			SetBitmapNumber(Align(offset + data.Length, fileAlign), pe, last + 16);
+			SetBitmapNumber(Align(va + offset + data.Length, sectAlign), pe, opt + 56);
+
+			output = new byte[raw + Align(offset + data.Length, fileAlign)];
+			Array.Copy(pe, output, Math.Min(pe.Length, raw + offset));
+			Array.Copy(data, 0, output, raw + offset, data.Length);
+
+			// The PE checksum: the 16-bit one's complement sum of the file, checksum field as 0, plus its length.
+			SetBitmapNumber(0, output, opt + 64);
+			sum = 0;
+			for(i = 0; i < output.Length; i += 2)
+			{
+				sum += BitConverter.ToUInt16(output, i);
+				sum = (sum & 0xFFFF) + (sum >> 16);
+			}
+			SetBitmapNumber((int) sum + output.Length, output, opt + 64);
+
+			try
+			{
+				File.WriteAllBytes(path, output);
+			}
+			catch(Exception)
+			{
+				return false;
+			}
+			return true;
 		}
 	}
 }
