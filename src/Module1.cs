@@ -262,7 +262,28 @@ namespace Win7BootUpdater
 
 		public static int StartUpdateWinload(string winload, string message, string copyright, bool progress)
 		{
-			throw new NotImplementedException();
+			byte[] pe = null;
+			List<uint[]> blocks = new List<uint[]>();
+			SortedDictionary<uint, byte[]> entries = null;
+			int error;
+
+			error = ReadMessages(winload, out pe, blocks, out entries);
+			if(error != 0)
+			{
+				return error;
+			}
+			Step(progress);
+
+			entries[BootMessageId] = MessageEntry(message);
+			entries[CopyrightId] = MessageEntry(copyright);
+			Step(progress);
+
+			if(!WriteResource(winload, pe, RT_MESSAGETABLE, WriteMessageTable(entries, blocks)))
+			{
+				return 13;
+			}
+			Step(progress);
+			return 0;
 		}
 
 		public static void SetBitmapNumber(int number, byte[] data, int offset)
@@ -479,6 +500,47 @@ namespace Win7BootUpdater
 				}
 			}
 			return entries;
+		}
+
+		// The blocks keep their ids; each entry's offset follows from the lengths of the entries before it.
+		private static byte[] WriteMessageTable(SortedDictionary<uint, byte[]> entries, List<uint[]> blocks)
+		{
+			MemoryStream table = new MemoryStream();
+			BinaryWriter w = new BinaryWriter(table);
+			int offset;
+			uint id;
+
+			w.Write(blocks.Count);
+			offset = 4 + blocks.Count*12;
+			foreach(uint[] block in blocks)
+			{
+				w.Write(block[0]);
+				w.Write(block[1]);
+				w.Write(offset);
+				for(id = block[0]; id <= block[1]; ++id)
+				{
+					offset += entries[id].Length;
+				}
+			}
+			foreach(uint[] block in blocks)
+			{
+				for(id = block[0]; id <= block[1]; ++id)
+				{
+					w.Write(entries[id]);
+				}
+			}
+			return table.ToArray();
+		}
+
+		// A UTF-16 entry, its text ended by a null and padded to four bytes.
+		private static byte[] MessageEntry(string text)
+		{
+			byte[] t = Encoding.Unicode.GetBytes(text + "\0");
+			byte[] entry = new byte[4 + Align(t.Length, 4)];
+
+			SetBitmapNumber(entry.Length | 1 << 16, entry, 0);
+			Array.Copy(t, 0, entry, 4, t.Length);
+			return entry;
 		}
 
 		// The file offset of the PE header, or -1 when the data is no PE file.

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using Xunit;
 
 namespace Win7BootUpdater.Tests
@@ -47,6 +49,48 @@ namespace Win7BootUpdater.Tests
 
 			Assert.Equal(6, Module1.StartUpdateBres(bres, Inputs.Frames(Inputs.NewFolder(), 3), false));
 			Assert.Equal(before, File.ReadAllBytes(bres));
+		}
+
+		// The texts of the message table in winload.exe, by id.
+		private static SortedDictionary<uint, string> Messages(string winload)
+		{
+			SortedDictionary<uint, string> texts = new SortedDictionary<uint, string>();
+			byte[] table = Module1.ReadResource(File.ReadAllBytes(winload), 11);
+
+			foreach(KeyValuePair<uint, byte[]> e in Module1.ReadMessageTable(table, new List<uint[]>()))
+			{
+				texts[e.Key] = (e.Value[2] == 1 ? Encoding.Unicode : Encoding.ASCII).GetString(e.Value, 4, e.Value.Length - 4).TrimEnd('\0');
+			}
+			return texts;
+		}
+
+		[Fact]
+		public void TextReplacesBothLinesInWinload()
+		{
+			string winload = Inputs.Copy("winload.exe");
+			SortedDictionary<uint, string> before = Messages(winload);
+			SortedDictionary<uint, string> after = null;
+
+			// A second update, with a longer text, rewrites the table again.
+			foreach(string text in new string[] {"Booting", "Booting a much longer message than the one before"})
+			{
+				Assert.Equal(0, Module1.StartUpdateWinload(winload, text, "(c) " + text, false));
+			}
+			after = Messages(winload);
+			Assert.Equal("Booting a much longer message than the one before", after[Module1.BootMessageId]);
+			Assert.Equal("(c) Booting a much longer message than the one before", after[Module1.CopyrightId]);
+			after.Remove(Module1.BootMessageId);
+			after.Remove(Module1.CopyrightId);
+			before.Remove(Module1.BootMessageId);
+			before.Remove(Module1.CopyrightId);
+			Assert.Equal(2, before.Count);
+			Assert.Equal(before, after);
+		}
+
+		[Fact]
+		public void TextFailsOnAFileWithoutAMessageTable()
+		{
+			Assert.Equal(7, Module1.StartUpdateWinload(Inputs.Copy("bootres.dll"), "a", "b", false));
 		}
 	}
 }
