@@ -33,12 +33,15 @@ namespace Win7BootUpdater.BCD
 
 		public bool EnableTestSigning()
 		{
-			throw new NotImplementedException();
+			string output = null;
+
+			return Module1.Run("bcdedit", "/set " + Identifier + " testsigning on", null, out output) == 0;
 		}
 
 		public override string ToString()
 		{
-			return Description + " " + Identifier;
+			// The state goes before the long identifier, so that the combo's width shows it.
+			return Description + (TestSigning ? " (test-signing on) " : " ") + Identifier;
 		}
 
 		public string Identifier;
