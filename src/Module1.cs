@@ -107,10 +107,11 @@ namespace Win7BootUpdater
 
 		public static bool IsSupportedImageFormatFile(string path)
 		{
-			Bitmap b = null;
-
-			b = GetBitmap(path);
-			return b != null && Array.IndexOf(formats, b.RawFormat) >= 0;
+			// Disposed at once, so that checking a folder leaves no frame open.
+			using(Bitmap b = GetBitmap(path))
+			{
+				return b != null && Array.IndexOf(formats, b.RawFormat) >= 0;
+			}
 		}
 
 		public static bool CheckActivityBmp(string path)
