@@ -19,6 +19,19 @@ namespace Win7BootUpdater.Tests
 			return File.ReadAllBytes(Path.Combine(dir, "activity.bmp"));
 		}
 
+		// Runs a successful update with Progress on; the steps it advanced, which the bar's maximum must match.
+		private static int Steps(Func<int> update)
+		{
+			int steps = 0;
+			Progress.Handler count = delegate(int cur, int max) { steps = cur; };
+
+			Progress.Changed += count;
+			Progress.Init(0);
+			Assert.Equal(0, update());
+			Progress.Changed -= count;
+			return steps;
+		}
+
 		[Fact]
 		public void AnimationReplacesTheStripInBootres()
 		{
@@ -27,7 +40,7 @@ namespace Win7BootUpdater.Tests
 			string strip = Path.Combine(anim, "activity.bmp");
 			byte[] bmp = null;
 
-			Assert.Equal(0, Module1.StartUpdateBres(bres, anim, false));
+			Assert.Equal(Module1.CountSteps(true, false, false), Steps(() => Module1.StartUpdateBres(bres, anim, true)));
 			Assert.Equal(200*3*21000 + 54, new FileInfo(strip).Length);
 			Assert.Equal(File.ReadAllBytes(strip), StripInWim(bres));
 
@@ -74,7 +87,7 @@ namespace Win7BootUpdater.Tests
 			// A second update, with a longer text, rewrites the table again.
 			foreach(string text in new string[] {"Booting", "Booting a much longer message than the one before"})
 			{
-				Assert.Equal(0, Module1.StartUpdateWinload(winload, text, "(c) " + text, false));
+				Assert.Equal(Module1.CountSteps(false, true, false), Steps(() => Module1.StartUpdateWinload(winload, text, "(c) " + text, true)));
 			}
 			after = Messages(winload);
 			Assert.Equal("Booting a much longer message than the one before", after[Module1.BootMessageId]);
