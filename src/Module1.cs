@@ -417,9 +417,11 @@ namespace Win7BootUpdater
 			return Animation.CheckAnimPath(path, format) ? -2 : 6;
 		}
 
-		private static int ReadPE(string path, out byte[] pe)
+		// Reads the file and its resource 1 of the type; 0, or the code of why it cannot.
+		private static int ReadResource(string path, int type, int missing, out byte[] pe, out byte[] data)
 		{
 			pe = null;
+			data = null;
 			try
 			{
 				pe = File.ReadAllBytes(path);
@@ -428,23 +430,22 @@ namespace Win7BootUpdater
 			{
 				return 1;
 			}
-			return PEHeader(pe) < 0 ? 2 : 0;
+			if(PEHeader(pe) < 0)
+			{
+				return 2;
+			}
+			data = ReadResource(pe, type);
+			return data == null ? missing : 0;
 		}
 
 		private static int ReadWim(string path, out byte[] pe, out byte[] wim)
 		{
 			int error;
 
-			wim = null;
-			error = ReadPE(path, out pe);
+			error = ReadResource(path, RT_RCDATA, 3, out pe, out wim);
 			if(error != 0)
 			{
 				return error;
-			}
-			wim = ReadResource(pe, RT_RCDATA);
-			if(wim == null)
-			{
-				return 3;
 			}
 			// Every WIM image starts with this magic.
 			return wim.Length >= 8 && Encoding.ASCII.GetString(wim, 0, 8) == "MSWIM\0\0\0" ? 0 : 4;
@@ -456,15 +457,10 @@ namespace Win7BootUpdater
 			byte[] table = null;
 
 			entries = null;
-			error = ReadPE(path, out pe);
+			error = ReadResource(path, RT_MESSAGETABLE, 7, out pe, out table);
 			if(error != 0)
 			{
 				return error;
-			}
-			table = ReadResource(pe, RT_MESSAGETABLE);
-			if(table == null)
-			{
-				return 7;
 			}
 			try
 			{
