@@ -658,6 +658,7 @@ namespace Win7BootUpdater
 			}
 			return data;
 		}
+
 		private static void Step(bool progress)
 		{
 			if(progress)
@@ -695,6 +696,8 @@ namespace Win7BootUpdater
 				{
 					return false;
 				}
+				// The new header starts from zeros, so its sizes count from none.
+				Array.Clear(pe, last + 40, 40);
 				SetBitmapNumber(Align(BitConverter.ToInt32(pe, last + 12) +
 					Math.Max(BitConverter.ToInt32(pe, last + 8), BitConverter.ToInt32(pe, last + 16)), sectAlign), pe, last + 52);
 				SetBitmapNumber(Align(pe.Length, fileAlign), pe, last + 60);
