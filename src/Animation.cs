@@ -180,11 +180,11 @@ namespace Win7BootUpdater
 			long atime, mtime, ctime;
 			try
 			{
-				// The destination's existing times are kept and written back after the copy; if
-				// they can't be read, fixed default file times are used.
-				ctime = File.GetCreationTimeUtc(dest).ToFileTime();
-				mtime = File.GetLastWriteTimeUtc(dest).ToFileTime();
-				atime = File.GetLastAccessTimeUtc(dest).ToFileTime();
+				// The source's times are copied to the destination; if they can't be read, fixed
+				// default file times are used.
+				ctime = File.GetCreationTimeUtc(src).ToFileTime();
+				mtime = File.GetLastWriteTimeUtc(src).ToFileTime();
+				atime = File.GetLastAccessTimeUtc(src).ToFileTime();
 			}
 			catch(System.Exception)
 			{

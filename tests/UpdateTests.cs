@@ -39,9 +39,12 @@ namespace Win7BootUpdater.Tests
 			string anim = Inputs.Frames(Inputs.NewFolder(), 105);
 			string strip = Path.Combine(anim, "activity.bmp");
 			byte[] bmp = null;
+			DateTime start = DateTime.UtcNow;
 
 			Assert.Equal(Module1.CountSteps(true, false, false), Steps(() => Module1.StartUpdateBres(bres, anim, true)));
 			Assert.Equal(200*3*21000 + 54, new FileInfo(strip).Length);
+			// The new strip takes the times of the one it replaces, which the fixture made earlier.
+			Assert.True(File.GetLastWriteTimeUtc(strip) < start);
 			Assert.Equal(File.ReadAllBytes(strip), StripInWim(bres));
 
 			// A second update, from a ready activity.bmp, rewrites the resource again.
