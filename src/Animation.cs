@@ -33,6 +33,7 @@ namespace Win7BootUpdater
 			try
 			{
 				dir = new DirectoryInfo(path);
+				fi= dir.GetFiles("*" + Module1.GetFileExtension(format));
 			}
 			catch(System.Exception)
 			{
@@ -40,7 +41,6 @@ namespace Win7BootUpdater
 			}
 
 			numfiles = 0;
-			fi= dir.GetFiles("*" + Module1.GetFileExtension(format));
 			for(i = 0; i < fi.Length; ++i)
 			{
 				f= fi[i];
@@ -80,6 +80,7 @@ namespace Win7BootUpdater
 			try
 			{
 				dir = new DirectoryInfo(path);
+				fi= dir.GetFiles("*" + Module1.GetFileExtension(format));
 			}
 			catch(System.Exception)
 			{
@@ -88,7 +89,6 @@ namespace Win7BootUpdater
 
 			list = new List<string>();
 
-			fi= dir.GetFiles("*" + Module1.GetFileExtension(format));
 			for(i = 0; i < fi.Length; ++i)
 			{
 				f= fi[i];

@@ -26,6 +26,7 @@ namespace Win7BootUpdater.Tests
 			File.Delete(Path.Combine(dir, "frame000.png"));
 			Assert.Equal(-2, Module1.CheckAnimPath(dir));
 			Assert.Equal(5, Module1.CheckAnimPath(Path.Combine(dir, "missing")));
+			Assert.False(Animation.CheckAnimPath(Path.Combine(dir, "missing"), 0));
 		}
 
 		[Fact]
