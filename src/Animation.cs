@@ -212,6 +212,7 @@ namespace Win7BootUpdater
 			}
 			catch(System.Exception)
 			{
+				Module1.CloseFileHandle(hSrc);
 				return false;
 			}
 

@@ -330,7 +330,7 @@ namespace Win7BootUpdater
 			return true;
 		}
 
-		// The handle is the open file, kept until CopySecurity reads its security from it.
+		// The handle is the open file, kept until CopySecurity reads its security from it; CloseFileHandle closes it.
 		public static unsafe void* OpenFileHandle(char* path)
 		{
 			try
@@ -344,10 +344,17 @@ namespace Win7BootUpdater
 			}
 		}
 
+		public static unsafe void CloseFileHandle(void* handle)
+		{
+			GCHandle h = GCHandle.FromIntPtr((IntPtr) handle);
+
+			((FileStream) h.Target).Close();
+			h.Free();
+		}
+
 		public static unsafe bool CopySecurity(char* dest, void* src)
 		{
-			GCHandle handle = GCHandle.FromIntPtr((IntPtr) src);
-			FileStream file = (FileStream) handle.Target;
+			FileStream file = (FileStream) GCHandle.FromIntPtr((IntPtr) src).Target;
 
 			try
 			{
@@ -363,8 +370,7 @@ namespace Win7BootUpdater
 			}
 			finally
 			{
-				file.Close();
-				handle.Free();
+				CloseFileHandle(src);
 			}
 			return true;
 		}
