@@ -92,9 +92,11 @@ namespace Win7BootUpdater
 			for(i = 0; i < fi.Length; ++i)
 			{
 				f= fi[i];
-				if(Module1.GetBitmap(f.FullName) != null)
+				b = Module1.GetBitmap(f.FullName);
+				if(b != null)
 				{
 					list.Add(f.FullName);
+					b.Dispose();
 				}
 			}
 
@@ -112,8 +114,12 @@ namespace Win7BootUpdater
 			g = Graphics.FromImage(b);
 			for(i = 0; i < list.Count; ++i)
 			{
-				g.DrawImageUnscaled(Module1.GetBitmap(list[i]), 0, i*200);
+				using(Bitmap frame = Module1.GetBitmap(list[i]))
+				{
+					g.DrawImageUnscaled(frame, 0, i*200);
+				}
 			}
+			g.Dispose();
 
 			try
 			{
@@ -122,6 +128,10 @@ namespace Win7BootUpdater
 			catch(System.Exception)
 			{
 				return false;
+			}
+			finally
+			{
+				b.Dispose();
 			}
 
 			return true;
