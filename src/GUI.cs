@@ -65,7 +65,7 @@ namespace Win7BootUpdater
 					groupText, ref butWinload, ref imgWinload, ref lblWinload, ref tipWinload);
 
 				dummyLabel = createLabel("Message:", new Point(6, imgWinload.Bottom+6+2), groupText);
-				txtMsg = createTextBox(Module1.bigstring(), new Point(dummyLabel.Right+6, imgWinload.Bottom+6), 200, 1, groupText);
+				txtMsg = createTextBox(Module1.DefaultBootMessage(), new Point(dummyLabel.Right+6, imgWinload.Bottom+6), 200, 1, groupText);
 				dummyLabel = createLabel("Copyright:", new Point(6, txtMsg.Bottom+6+2), groupText);
 				txtCopyright = createTextBox("© Microsoft Corporation", new Point(dummyLabel.Right+6, txtMsg.Bottom+6), 200, 1, groupText);
 

@@ -54,7 +54,7 @@ namespace Win7BootUpdater
 			{83, "bcdedit listed no boot loader entries"},
 		};
 
-		public static string bigstring()
+		public static string DefaultBootMessage()
 		{
 			return "Starting Windows";
 		}
