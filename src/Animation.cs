@@ -76,7 +76,6 @@ namespace Win7BootUpdater
 				return Module1.CheckActivityBmp(dest);
 			}
 
-			dir = null;
 			try
 			{
 				dir = new DirectoryInfo(path);

@@ -276,7 +276,6 @@ namespace Win7BootUpdater
 			GroupBox g = null;
 			CheckBox cb = null;
 
-			g = null;
 			cb = createCheckBox(text, new Point(loc.X+9, loc.Y), tab, new EventHandler(groupCheck), parent);
 
 			g = (GroupBox) setBasic(new GroupBox(), text, loc, new Size(600-10-20,100), tab+1, parent);
@@ -298,13 +297,10 @@ namespace Win7BootUpdater
 			EventHandler click, EventHandler txt, Control parent, 
 			ref Button b, ref PictureBox p, ref Label l, ref Label t)
 		{
-			Point tipLoc;
-
 			b = createButton(text, new Point(left, top+4), tab, click, parent);
 			p = createPicture(new Point(b.Right+6, top), parent);
 			l = createLabel("", new Point(p.Right+6,top), parent);
-			tipLoc = new Point(p.Right+6,top+15);
-			t = createLabel("", tipLoc, parent);
+			t = createLabel("", new Point(p.Right+6,top+15), parent);
 
 			l.TextChanged += txt;
 		}
@@ -313,7 +309,6 @@ namespace Win7BootUpdater
 			PictureBox i,  Label t)
 		{
 			bool newGood;
-			Image ii;
 
 			// Zero or negative error codes count as success; only positive codes mark the path
 			// bad.
@@ -321,8 +316,7 @@ namespace Win7BootUpdater
 			t.Text = Module1.GetMessage(error, def);
 			good = newGood;
 
-			ii = newGood ? yes : no;
-			i.Image = ii;
+			i.Image = newGood ? yes : no;
 
 			updateOptions();
 		}
@@ -561,10 +555,7 @@ namespace Win7BootUpdater
 					message = "You must do at least one of: updating animation, updating text, or enabling test-signing";
 				}
 
-				MessageBoxIcon icon;
-
-				icon = MessageBoxIcon.Exclamation;
-				MessageBox.Show(this, message, "Windows 7 Boot Update Results", MessageBoxButtons.OK, icon);
+				MessageBox.Show(this, message, "Windows 7 Boot Update Results", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 		
 				groupReEnable(groupAnim);
 				groupReEnable(groupText);
