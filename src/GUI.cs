@@ -125,10 +125,7 @@ namespace Win7BootUpdater
 				openFolder = new SelectFolderDialog();
 
 				openFolder.Description = "Select the folder that contains the animation. " +
-					"It must be a full activity.bmp or " +
-					105.ToString() +
-					" frames in PNG, BMP, GIF, or TIF (each " +
-					200.ToString() + "x" + 200.ToString() + "px)";
+					"It must be a full activity.bmp or 105 frames in PNG, BMP, GIF, or TIF (each 200x200px)";
 				openFolder.ShowNewFolderButton = false;
 
 				// Setting these label texts raises TextChanged, which validates the default paths
