@@ -154,10 +154,10 @@ namespace Win7BootUpdater
 				header = new byte[54];
 				fs.Seek(0, SeekOrigin.Begin);
 				fs.Read(header, 0, 54);
-				// The file size at offset 2 is pixel data plus the 54-byte header; 0x22 (34) is the
-				// image size field; 38 and 42 are the two resolution fields, zeroed.
+				// The file size at offset 2 is pixel data plus the 54-byte header; 34 is the image size
+				// field; 38 and 42 are the two resolution fields, zeroed.
 				Module1.SetBitmapNumber((int) (size+ 54), header, 2);
-				Module1.SetBitmapNumber((int) size, header, 2*0x11);
+				Module1.SetBitmapNumber((int) size, header, 34);
 				Module1.SetBitmapNumber(0, header, 38);
 				Module1.SetBitmapNumber(0, header, 42);
 				fs.Seek(0, SeekOrigin.Begin);
