@@ -35,7 +35,7 @@ namespace Win7BootUpdater
 
 				this.SuspendLayout();
 
-				// Set up the main form: window 1
+				// The Animation group
 
 				int y = 12;
 
@@ -56,7 +56,7 @@ namespace Win7BootUpdater
 
 				y = groupAnim.Bottom+6;
 
-				// Set up the main form: window 2
+				// The Text group
 
 				groupText = createGroupBox("Text", new Point(12, y), 2, this);
 
