@@ -384,19 +384,19 @@ namespace Win7BootUpdater
 			}
 		}
 
-		private void lblBres_TextChanged(object a, EventArgs b)
+		private void lblBres_TextChanged(object sender, EventArgs e)
 		{
 			updateOptions(ref bootresGood, Module1.CheckBresPath(lblBres.Text), "The file is bootres.dll",
 				imgBres, tipBres);
 		}
 
-		private void lblAnim_TextChanged(object a, EventArgs b)
+		private void lblAnim_TextChanged(object sender, EventArgs e)
 		{
 			updateOptions(ref animGood, Module1.CheckAnimPath(lblAnim.Text), "The path is for an animation",
 				imgAnim, tipAnim);
 		}
 
-		private void lblWinload_TextChanged(object a, EventArgs b)
+		private void lblWinload_TextChanged(object sender, EventArgs e)
 		{
 			updateOptions(ref winloadGood, Module1.CheckWinloadPath(lblWinload.Text), "The file is winload.exe",
 				imgWinload, tipWinload);
