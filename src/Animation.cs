@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using System.Collections.Generic;
 
 using System.Drawing;
@@ -15,7 +14,6 @@ namespace Win7BootUpdater
 		private const long mtime_def = 128891394511009575;
 		private const long atime_def = 128891394508825603;
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		public static bool CheckAnimPath(string path, int format)
 		{
 			DirectoryInfo dir = null;
@@ -57,7 +55,6 @@ namespace Win7BootUpdater
 			return (numfiles == 105);
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		public static bool Compile(string path, int format)
 		{
 			string dest = null;
@@ -136,7 +133,6 @@ namespace Win7BootUpdater
 			return true;
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		public static bool CorrectHeader(string path)
 		{
 			// 24bpp pixel data: 200px * 3 bytes = 600 bytes per row (already a multiple of 4),
@@ -172,7 +168,6 @@ namespace Win7BootUpdater
 			return true;
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		public static unsafe bool EnableCurrentUserAccess(string path)
 		{
 			char* wpath = Module1.toLPWSTR(Path.Combine(path,"activity.bmp"));
@@ -181,7 +176,6 @@ namespace Win7BootUpdater
 			return retval;
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		public static unsafe bool CopyTimesSecurity(string src, string dest)
 		{
 			src = Path.Combine(src, "activity.bmp");
